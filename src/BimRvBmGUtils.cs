@@ -1,0 +1,9 @@
+namespace RebroLinkBimRv
+{
+	/// <summary>
+	/// Declares no members of its own.
+	/// </summary>
+	public class BimRvBmGUtils
+	{
+	}
+}

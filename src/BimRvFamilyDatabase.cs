@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using DotCAD.Math;
+using RebroLinkForRevit.Documents;
+using RebroLinkForRevit.Geometries;
+
+namespace RebroLinkBimRv
+{
+	public partial class BimRvFamilyDatabase : BimRvDatabase
+	{
+		public unsafe BimRvFamilyDatabase(HostServices* svcs)
+			: base(svcs)
+		{
+		}
+
+		/// <summary>
+		/// Copies the category template to familyName.rfa in the templates folder, loads it and
+		/// fills in the part geometry. Returns null if the contents, family, parts or template file
+		/// are missing, or if creation fails. fullFileName is set only after the copy.
+		/// </summary>
+		public unsafe static BimRvFamilyDatabase Create(HostServices* svcs, RevitFile revitFile, int revitContentID, int revitMEPFamilyID, int revitPartsID, string familyName, ref string fullFileName)
+		{
+			BimRvFamilyDatabase bimRvFamilyDatabase = null;
+			RevitContents revitContents = revitFile.get_Contents(revitContentID);
+			RevitParts revitParts;
+			RevitMEPFamily revitMEPFamily;
+			if (revitContents == null || (revitMEPFamily = revitContents.MEPFamilies[revitMEPFamilyID]) == null || (revitParts = revitContents.get_Parts(revitPartsID)) == null)
+			{
+				return null;
+			}
+			ExportLogger.WriteLine("BimRvFamilyDatabase::Create [" + familyName + "]");
+			// Every return after this point must call LeaveSection to keep the log indentation
+			// balanced.
+			ExportLogger.EnterSection();
+			int categoryID = revitMEPFamily.CategoryID;
+			string partType = revitMEPFamily.PartType;
+			string familyTemplateName = GetFamilyTemplateName((RevitEnum.BuiltInCategory)categoryID, partType);
+			string text = BimRvSetting.ProjectTemplatesFolder + familyTemplateName + ".rfa";
+			string text2 = BimRvSetting.ProjectTemplatesFolder + familyName + ".rfa";
+			if (!File.Exists(text))
+			{
+				ExportLogger.LeaveSection();
+				return null;
+			}
+			// An existing file with this name is replaced, and the copy stays on disk even if
+			// creation fails below.
+			File.Copy(text, text2, overwrite: true);
+			fullFileName = text2;
+			bimRvFamilyDatabase = new BimRvFamilyDatabase(svcs);
+			bimRvFamilyDatabase.LoadFile(text2);
+			if (!bimRvFamilyDatabase.Create(revitParts.Geometries, revitParts.Connectors, isPolygonMeshFamiyNest: true))
+			{
+				// Releases the loaded database before returning null.
+				bimRvFamilyDatabase.Dispose();
+				bimRvFamilyDatabase = null;
+			}
+			ExportLogger.LeaveSection();
+			return bimRvFamilyDatabase;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		private bool Create(RevitGeometries revitGeometries, RevitConnectors revitConnectors, [MarshalAs(UnmanagedType.U1)] bool isPolygonMeshFamiyNest)
+		{
+			int count = revitGeometries.Count;
+			int num = 0;
+			System.Collections.IEnumerator enumerator = revitGeometries.GetEnumerator();
+			try
+			{
+				while (enumerator.MoveNext())
+				{
+					RevitGeometry revitGeometry = (RevitGeometry)enumerator.Current;
+					CreateGeometryElement(revitGeometry);
+					num++;
+				}
+			}
+			finally
+			{
+				// Disposes the enumerator as foreach would, even when element creation throws.
+				System.IDisposable disposable = enumerator as System.IDisposable;
+				if (disposable != null)
+				{
+					disposable.Dispose();
+				}
+			}
+			return true;
+		}
+	}
+}
