@@ -85,5 +85,26 @@ namespace RebroLinkBimRv
 			}
 			return true;
 		}
+
+		/// <summary>
+		/// A polygon mesh, or a solid through its OriginalMesh, becomes one element; other kinds are
+		/// logged and skipped.
+		/// </summary>
+		private unsafe void CreateGeometryElement(RevitGeometry revitGeometry)
+		{
+			NativeGeometryNode* nodes = NativeMethods.CreateGeometryNodeArray();
+			// The family file has no materials, so every mesh takes material 0.
+			if (BimRvGeUtils.AddGeometryNodes(nodes, revitGeometry, 0U, color => 0UL))
+			{
+				ulong elementId = 0UL;
+				CreateElement(RevitEnum.BuiltInCategory.OST_GenericModel, nodes, &elementId);
+			}
+			else
+			{
+				ExportLogger.WriteLine("Skipped geometry [" + revitGeometry.GetType().Name + "]");
+			}
+			Module1.nj(*(long*)nodes - 16L);
+			Module1.delete((void*)nodes, 8UL);
+		}
 	}
 }

@@ -1,0 +1,9 @@
+namespace RebroLinkBimRv
+{
+	public enum LanguageType
+	{
+		EN,
+		JP,
+		CN
+	}
+}
