@@ -102,9 +102,10 @@ namespace RebroLinkBimRv
                         throw new OperationCanceledException();
                     }
 
+                    // Made without the token: a task cancelled before it ran would make Start and
+                    // WaitAll throw. Once it runs, its Add gives up on the token.
                     var task = new Task(CreateQueueTask,
-                        new Tuple<CreateQueueFunc, TaskArg, object>(createQueueFunc, arg, tagParam.Item3),
-                        cancelTokenSource.Token);
+                        new Tuple<CreateQueueFunc, TaskArg, object>(createQueueFunc, arg, tagParam.Item3));
                     tasks.Add(task);
                     task.Start();
                 }
