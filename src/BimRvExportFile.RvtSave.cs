@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using DocumentDotNet = RebroLinkForRevit.Documents;
 using RvtElementsDotNet = RebroLinkForRevit.Elements;
