@@ -13,7 +13,7 @@ namespace RebroLinkBimRv.Tests
 	/// <summary>
 	/// Runs the program as the README does, in a process of its own, on the shipped example.
 	/// </summary>
-	public class ExportRun
+	public class ExportRun : IDisposable
 	{
 		public readonly string Folder = Path.Combine(Path.GetTempPath(), "rebrotest-" + Guid.NewGuid().ToString("N"));
 
@@ -42,6 +42,11 @@ namespace RebroLinkBimRv.Tests
 			doc.SelectSingleNode("//Value[@Key='OutputRevitProjectFileName']").InnerText = Output;
 			doc.SelectSingleNode("//Value[@Key='DebugSerialTask']").InnerText = serial.ToString();
 			doc.Save(Settings);
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(Folder, true);
 		}
 
 		public int Run(string pipeName = null)

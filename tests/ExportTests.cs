@@ -11,7 +11,7 @@ namespace RebroLinkBimRv.Tests
 		[Fact]
 		public void ExportWritesParametersMaterialsAndElementsInFeet()
 		{
-			ExportRun run = new ExportRun();
+			using ExportRun run = new ExportRun();
 
 			Assert.Equal(0, run.Run());
 
@@ -42,8 +42,8 @@ namespace RebroLinkBimRv.Tests
 		[Fact]
 		public void SerialExportWritesTheSameRecords()
 		{
-			ExportRun parallel = new ExportRun();
-			ExportRun serial = new ExportRun(serial: true);
+			using ExportRun parallel = new ExportRun();
+			using ExportRun serial = new ExportRun(serial: true);
 
 			Assert.Equal(0, parallel.Run());
 			Assert.Equal(0, serial.Run());
@@ -54,7 +54,7 @@ namespace RebroLinkBimRv.Tests
 		[Fact]
 		public void DialogReceivesSectionsEveryStepAndEnd()
 		{
-			ExportRun run = new ExportRun();
+			using ExportRun run = new ExportRun();
 			List<string> received = new List<string>();
 
 			Assert.Equal(0, run.RunWithDialog(line => "OK", received));
@@ -79,8 +79,8 @@ namespace RebroLinkBimRv.Tests
 		[Fact]
 		public void PauseWritesTheOutputSoFarAndTheNextRunFinishesTheRest()
 		{
-			ExportRun run = new ExportRun();
-			ExportRun whole = new ExportRun();
+			using ExportRun run = new ExportRun();
+			using ExportRun whole = new ExportRun();
 			List<string> received = new List<string>();
 			int steps = 0;
 
@@ -107,7 +107,7 @@ namespace RebroLinkBimRv.Tests
 		[InlineData("Retry", TaskMgrResult.Error)]
 		public void CancelOrAnUnknownReplyEndsWithoutOutput(string reply, TaskMgrResult result)
 		{
-			ExportRun run = new ExportRun();
+			using ExportRun run = new ExportRun();
 			List<string> received = new List<string>();
 			int steps = 0;
 
@@ -121,7 +121,7 @@ namespace RebroLinkBimRv.Tests
 		[Fact]
 		public void StartRefusesAnUnreadableDocumentOrSettings()
 		{
-			ExportRun run = new ExportRun();
+			using ExportRun run = new ExportRun();
 			string broken = Path.Combine(run.Folder, "broken.xml");
 			File.WriteAllText(broken, "<RevitFile><Contents ID=\"1\"><Element ID=\"1\" /></Contents></RevitFile>");
 			TextWriter error = Console.Error;

@@ -5,9 +5,14 @@ using Xunit;
 
 namespace RebroLinkBimRv.Tests
 {
-	public class FamilyTests
+	public class FamilyTests : System.IDisposable
 	{
 		private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rebrotest-" + System.Guid.NewGuid().ToString("N"))).FullName + Path.DirectorySeparatorChar;
+
+		public void Dispose()
+		{
+			Directory.Delete(folder, true);
+		}
 
 		private unsafe BimRvFamilyDatabase Create(ref string fullFileName)
 		{

@@ -24,7 +24,7 @@ namespace RebroLinkBimRv.Tests
 		[InlineData("DebugSerialTask", "yes")]
 		public void LoadRefusesAMissingKeyOrAValueThatIsNoBoolean(string key, string value)
 		{
-			ExportRun run = new ExportRun();
+			using ExportRun run = new ExportRun();
 			XmlDocument doc = new XmlDocument();
 			doc.Load(run.Settings);
 			XmlNode node = doc.SelectSingleNode("//Value[@Key='" + key + "']");
