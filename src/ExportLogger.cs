@@ -86,28 +86,36 @@ namespace RebroLinkBimRv
 			if (initialized)
 			{
 				Monitor.Enter(lockObject);
-				StreamWriter streamWriter = new StreamWriter(logFilePath, append: true, Encoding.UTF8);
-				string text2 = "";
-				int num = 0;
-				// Adds one tab per section level.
-				if (0 < sectionLevel)
+				// The lock is released and the file closed even when opening or writing it fails.
+				StreamWriter streamWriter = null;
+				try
 				{
-					do
+					streamWriter = new StreamWriter(logFilePath, append: true, Encoding.UTF8);
+					string text2 = "";
+					int num = 0;
+					// Adds one tab per section level.
+					if (0 < sectionLevel)
 					{
-						text2 += "\t";
-						num++;
+						do
+						{
+							text2 += "\t";
+							num++;
+						}
+						while (num < sectionLevel);
 					}
-					while (num < sectionLevel);
+					text2 += text;
+					if (isWrap)
+					{
+						// Always CRLF, whatever the platform.
+						text2 += "\r\n";
+					}
+					streamWriter.Write(text2);
 				}
-				text2 += text;
-				if (isWrap)
+				finally
 				{
-					// Always CRLF, whatever the platform.
-					text2 += "\r\n";
+					streamWriter?.Dispose();
+					Monitor.Exit(lockObject);
 				}
-				streamWriter.Write(text2);
-				streamWriter.Dispose();
-				Monitor.Exit(lockObject);
 				return true;
 			}
 			return false;

@@ -115,8 +115,10 @@ namespace RebroLinkBimRv
             {
                 // Every started task must finish before CompleteAdding, because Add after
                 // CompleteAdding throws. Completing also lets Take return once the queue drains,
-                // even after cancellation.
-                Task.WaitAll(tasks.ToArray());
+                // even after cancellation. A generator's exception is dropped like a null item,
+                // so CompleteAdding still runs.
+                try { Task.WaitAll(tasks.ToArray()); }
+                catch (AggregateException) { }
                 generatedQueue.CompleteAdding();
             }
 
@@ -308,6 +310,11 @@ namespace RebroLinkBimRv
 
         protected virtual void Dispose(bool explicitCalled)
         {
+            if (explicitCalled)
+            {
+                taskSemaphore.Dispose();
+                generatedQueue.Dispose();
+            }
         }
 
         public void Dispose()

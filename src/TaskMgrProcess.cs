@@ -284,6 +284,11 @@ namespace RebroLinkBimRv
                     pipeClient.Close();
                 }
             }
+            else
+            {
+                // A pipe that failed to connect or has disconnected is closed too.
+                pipeClient?.Close();
+            }
         }
     }
 }

@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RebroLinkBimRv.Tests
@@ -41,6 +43,28 @@ namespace RebroLinkBimRv.Tests
 				Assert.False(engine.PopAtQueue(ref item, ref isSetCancel));
 				Assert.True(isSetCancel);
 				Assert.True(made < 1000);
+			}
+		}
+
+		[Fact]
+		public void AGeneratorThatThrowsNeitherHangsThePopsNorMakesCancelThrow()
+		{
+			using (ParallelTaskQueueEngine<int, string> engine = new ParallelTaskQueueEngine<int, string>(2, 2, new CancellationTokenSource()))
+			{
+				engine.Start((arg, tag) => arg == 5 ? throw new InvalidOperationException() : arg.ToString(), Enumerable.Range(0, 20).ToList(), null);
+				List<string> items = new List<string>();
+				bool isSetCancel = false;
+				Task pops = Task.Run(() =>
+				{
+					string item = null;
+					while (engine.PopAtQueue(ref item, ref isSetCancel))
+						items.Add(item);
+				});
+
+				Assert.True(pops.Wait(10000));
+				Assert.False(isSetCancel);
+				Assert.Equal(19, items.Count);
+				Assert.True(engine.Cancel());
 			}
 		}
 	}
