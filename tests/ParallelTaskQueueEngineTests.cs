@@ -47,7 +47,7 @@ namespace RebroLinkBimRv.Tests
 		}
 
 		[Fact]
-		public void AGeneratorThatThrowsNeitherHangsThePopsNorMakesCancelThrow()
+		public async Task AGeneratorThatThrowsNeitherHangsThePopsNorMakesCancelThrow()
 		{
 			using (ParallelTaskQueueEngine<int, string> engine = new ParallelTaskQueueEngine<int, string>(2, 2, new CancellationTokenSource()))
 			{
@@ -61,7 +61,7 @@ namespace RebroLinkBimRv.Tests
 						items.Add(item);
 				});
 
-				Assert.True(pops.Wait(10000));
+				Assert.Same(pops, await Task.WhenAny(pops, Task.Delay(10000)));
 				Assert.False(isSetCancel);
 				Assert.Equal(19, items.Count);
 				Assert.True(engine.Cancel());
