@@ -58,13 +58,13 @@ namespace RebroLinkBimRv
                     DocumentDotNet.RevitElement revitElement;
                     if ((revitElement = revitContents.Elements[exportElement.Item2]) != null)
                     {
-                        foreach (DocumentDotNet.RevitParameter parameter in (IEnumerable)revitElement.Parameters)
+                        foreach (DocumentDotNet.RevitParameter parameter in revitElement.Parameters)
                         {
-                            int num = parameter.ParameterKey.IndexOf(".");
-                            if (num >= 0)
+                            int dotIndex = parameter.ParameterKey.IndexOf(".");
+                            if (dotIndex >= 0)
                             {
-                                string strA = parameter.ParameterKey.Substring(0, num);
-                                if (strA == "Parts" || strA == "Custom" || strA == "Route" || parameter.ParameterKey == "Common.LayerName")
+                                string keyPrefix = parameter.ParameterKey.Substring(0, dotIndex);
+                                if (keyPrefix == "Parts" || keyPrefix == "Custom" || keyPrefix == "Route" || parameter.ParameterKey == "Common.LayerName")
                                 {
                                     // Each parameter key is attached to exactly one item. The
                                     // dictionary short-circuits keys already seen on earlier
@@ -77,11 +77,11 @@ namespace RebroLinkBimRv
                                             // name matches and its first key has the same prefix.
                                             // "Custom.A" and "Custom.B", both named "Width", share
                                             // one item; "Parts.C" named "Width" gets its own.
-                                            if (!(projectParameterItem.OriginalName != parameter.Name))
+                                            if (projectParameterItem.OriginalName == parameter.Name)
                                             {
                                                 string parameterKey = projectParameterItem.ParameterKeys[0];
-                                                int num2 = parameterKey.IndexOf(".");
-                                                if (num2 >= 0 && !(strA != parameterKey.Substring(0, num2)))
+                                                int itemDotIndex = parameterKey.IndexOf(".");
+                                                if (itemDotIndex >= 0 && keyPrefix == parameterKey.Substring(0, itemDotIndex))
                                                 {
                                                     paramItem = projectParameterItem;
                                                     break;
@@ -90,17 +90,17 @@ namespace RebroLinkBimRv
                                         }
                                         if (paramItem == null)
                                         {
-                                            string str1 = exportSettings.ParameterPrefix + parameter.Name;
-                                            string str2 = str1;
-                                            int num3 = 2;
+                                            string baseName = exportSettings.ParameterPrefix + parameter.Name;
+                                            string uniqueName = baseName;
+                                            int suffixNumber = 2;
                                             // Display names must be unique across all items. With
                                             // prefix "X_" and name "Width", the names become
                                             // "X_Width", then "X_Width (2)", "X_Width (3)", and so
                                             // on. The counter starts at 2.
-                                            for (; names.Contains(str2); ++num3)
-                                                str2 = str1 + " (" + (object)num3 + ")";
-                                            names.Add(str2);
-                                            paramItem = new CreateProjectParameterItem(str2, parameter.Name, "", ParameterType.Text, BuiltInParameterGroup.INVALID);
+                                            for (; names.Contains(uniqueName); ++suffixNumber)
+                                                uniqueName = baseName + " (" + suffixNumber + ")";
+                                            names.Add(uniqueName);
+                                            paramItem = new CreateProjectParameterItem(uniqueName, parameter.Name, "", ParameterType.Text, BuiltInParameterGroup.INVALID);
                                             createProjectParameterItemList.Add(paramItem);
                                         }
                                         paramItem.ParameterKeys.Add(parameter.ParameterKey);
@@ -117,7 +117,7 @@ namespace RebroLinkBimRv
                     }
                 }
             }
-            Dictionary<string, int> paramOrderDic = (Dictionary<string, int>)null;
+            Dictionary<string, int> paramOrderDic = null;
             // Only the first contents' ParameterOrders is used. The loop breaks after one pass, so
             // orders in other contents are ignored, and with no contents the list stays unsorted.
             foreach (DocumentDotNet.RevitContents revitContents in this.revitFile.Values)
@@ -126,7 +126,7 @@ namespace RebroLinkBimRv
                 break;
             }
             if (paramOrderDic != null)
-                createProjectParameterItemList.Sort((IComparer<CreateProjectParameterItem>)new CreateProjectParameterItemComparer(paramOrderDic));
+                createProjectParameterItemList.Sort(new CreateProjectParameterItemComparer(paramOrderDic));
             return createProjectParameterItemList;
         }
         private void RvtSave_AddElements_AddMaterialColorsFromGeometry(
@@ -137,28 +137,27 @@ namespace RebroLinkBimRv
                 createMaterialColorSets.Add(revitGeometry.MaterialColor);
             // A polygon mesh adds the colour of each of its meshes, and a solid recurses into its
             // original mesh. Any other geometry type contributes only its own MaterialColor.
-            if (typeof(RebroLinkForRevit.Geometries.RevitPolygonMesh).IsInstanceOfType((object)revitGeometry))
+            if (typeof(RebroLinkForRevit.Geometries.RevitPolygonMesh).IsInstanceOfType(revitGeometry))
             {
                 foreach (RebroLinkForRevit.Geometries.RevitPolygonMesh.Mesh mesh in ((RebroLinkForRevit.Geometries.RevitPolygonMesh)revitGeometry).Meshes)
                 {
-                    uint materialColor = ((RebroLinkForRevit.Geometries.RevitPolygonMesh.Mesh)mesh).MaterialColor;
+                    uint materialColor = mesh.MaterialColor;
                     if (materialColor != 0U)
                         createMaterialColorSets.Add(materialColor);
                 }
             }
             else
             {
-                if (!typeof(RebroLinkForRevit.Geometries.RevitSolid).IsInstanceOfType((object)revitGeometry))
+                if (!typeof(RebroLinkForRevit.Geometries.RevitSolid).IsInstanceOfType(revitGeometry))
                     return;
-                this.RvtSave_AddElements_AddMaterialColorsFromGeometry((RebroLinkForRevit.Geometries.RevitGeometry)((RebroLinkForRevit.Geometries.RevitSolid)revitGeometry).OriginalMesh, createMaterialColorSets);
+                this.RvtSave_AddElements_AddMaterialColorsFromGeometry(((RebroLinkForRevit.Geometries.RevitSolid)revitGeometry).OriginalMesh, createMaterialColorSets);
             }
         }
         private List<uint> RvtSave_AddElements_GetCreateMaterialColors(
           IList<Tuple<int, int>> exportElements)
         {
-            HashSet<int> intSet = new HashSet<int>();
+            HashSet<int> scannedPartsIds = new HashSet<int>();
             HashSet<uint> createMaterialColorSets = new HashSet<uint>();
-            List<BimRvExportFile.CreateBrepGeometryTaskArg> createBrepGeometryTaskArgs = new List<BimRvExportFile.CreateBrepGeometryTaskArg>();
             foreach (Tuple<int, int> exportElement in exportElements)
             {
                 DocumentDotNet.RevitContents revitContents;
@@ -170,16 +169,16 @@ namespace RebroLinkBimRv
                         // The element's own colour is added even when it is 0. Geometry colours of
                         // 0 are skipped in RvtSave_AddElements_AddMaterialColorsFromGeometry.
                         createMaterialColorSets.Add(revitElement.MaterialColor);
-                        foreach (RebroLinkForRevit.Geometries.RevitGeometry revitGeometry in (IEnumerable)revitElement.Geometries)
+                        foreach (RebroLinkForRevit.Geometries.RevitGeometry revitGeometry in revitElement.Geometries)
                             this.RvtSave_AddElements_AddMaterialColorsFromGeometry(revitGeometry, createMaterialColorSets);
-                        if (typeof(RvtElementsDotNet.RevitPartsInstance).IsInstanceOfType((object)revitElement))
+                        if (typeof(RvtElementsDotNet.RevitPartsInstance).IsInstanceOfType(revitElement))
                         {
-                            RvtElementsDotNet.RevitPartsInstance revitPartsInstance = (RvtElementsDotNet.RevitPartsInstance)(object)revitElement;
+                            RvtElementsDotNet.RevitPartsInstance revitPartsInstance = (RvtElementsDotNet.RevitPartsInstance)revitElement;
                             DocumentDotNet.RevitParts revitParts;
                             // Parts geometry is shared by every instance with the same PartsID.
                             // Tracking the parts ID scans each parts definition only once, however
                             // many instances refer to it.
-                            if ((revitParts = revitContents.get_Parts(revitPartsInstance.PartsID)) != null && !intSet.Contains(revitParts.ID))
+                            if ((revitParts = revitContents.get_Parts(revitPartsInstance.PartsID)) != null && !scannedPartsIds.Contains(revitParts.ID))
                             {
                                 IEnumerator enumerator = revitParts.Geometries.GetEnumerator();
                                 try
@@ -195,16 +194,15 @@ namespace RebroLinkBimRv
                                     if (enumerator is IDisposable disposable)
                                         disposable.Dispose();
                                 }
-                                intSet.Add(revitParts.ID);
+                                scannedPartsIds.Add(revitParts.ID);
                             }
                         }
-                        createBrepGeometryTaskArgs.Add(new CreateBrepGeometryTaskArg(revitContents.ContentsID, revitElement.ID));
                     }
                 }
             }
             List<uint> createMaterialColors = new List<uint>();
-            foreach (uint num in createMaterialColorSets)
-                createMaterialColors.Add(num);
+            foreach (uint color in createMaterialColorSets)
+                createMaterialColors.Add(color);
             return createMaterialColors;
         }
         private List<Tuple<int, int>> RvtSave_AddElements_GetCreateLevels()
@@ -232,9 +230,7 @@ namespace RebroLinkBimRv
                         createBrepGeometryTaskArgs.Add(new BimRvExportFile.CreateBrepGeometryTaskArg(revitContents.ContentsID, revitElement.ID));
                 }
             }
-            int num1 = createBrepGeometryTaskArgs.Count + createLevels.Count;
-            int num2 = createMaterialColors.Count + num1;
-            TaskMgrProcess.SetProgressSection(1, createProjectParameterItems.Count + num2);
+            TaskMgrProcess.SetProgressSection(1, createProjectParameterItems.Count + createMaterialColors.Count + createBrepGeometryTaskArgs.Count + createLevels.Count);
             // The progress section is sized from the full lists before any resumed items are
             // removed. RvtSave_AddElements_GetContinue then advances the bar by the count it
             // drops, so a resumed run still ends at the full total.
@@ -242,24 +238,24 @@ namespace RebroLinkBimRv
             {
                 // Items already written in a paused run are removed from these lists in place, so
                 // the write steps below see only what is left.
-                TaskMgrResult progressValue = this.RvtSave_AddElements_GetContinue(createProjectParameterItems, createMaterialColors, createLevels, createBrepGeometryTaskArgs);
-                if (progressValue != TaskMgrResult.OK)
-                    return progressValue;
+                TaskMgrResult continueResult = this.RvtSave_AddElements_GetContinue(createProjectParameterItems, createMaterialColors, createLevels, createBrepGeometryTaskArgs);
+                if (continueResult != TaskMgrResult.OK)
+                    return continueResult;
             }
             // The GUID parameter is registered before the collected parameters and is not counted
             // in the progress total.
             this.RvtSave_AddElements_RegisterGUIDParameter(projectDatabase, exportElements);
             // The write steps run in a fixed order: parameters, materials, levels, then shapes.
             // Any result other than OK stops the export and is returned as is.
-            TaskMgrResult progressValue1 = this.RvtSave_AddElements_Parameters(projectDatabase, createProjectParameterItems);
-            if (progressValue1 != TaskMgrResult.OK)
-                return progressValue1;
-            TaskMgrResult progressValue2 = this.RvtSave_AddElements_Materials(projectDatabase, createMaterialColors);
-            if (progressValue2 != TaskMgrResult.OK)
-                return progressValue2;
-            TaskMgrResult progressValue3 = this.RvtSave_AddElements_Levels(projectDatabase, createLevels);
-            if (progressValue3 != TaskMgrResult.OK)
-                return progressValue3;
+            TaskMgrResult parametersResult = this.RvtSave_AddElements_Parameters(projectDatabase, createProjectParameterItems);
+            if (parametersResult != TaskMgrResult.OK)
+                return parametersResult;
+            TaskMgrResult materialsResult = this.RvtSave_AddElements_Materials(projectDatabase, createMaterialColors);
+            if (materialsResult != TaskMgrResult.OK)
+                return materialsResult;
+            TaskMgrResult levelsResult = this.RvtSave_AddElements_Levels(projectDatabase, createLevels);
+            if (levelsResult != TaskMgrResult.OK)
+                return levelsResult;
             return this.RvtSave_AddElements_DirectShapes(projectDatabase, createBrepGeometryTaskArgs);
         }
         private TaskMgrResult RvtSave_AddElements_GetContinue(
@@ -268,7 +264,7 @@ namespace RebroLinkBimRv
           List<Tuple<int, int>> createLevels,
           List<BimRvExportFile.CreateBrepGeometryTaskArg> createBrepGeometryTaskArgs)
         {
-            int num1 = 0;
+            int skippedCount = 0;
             for (int index = 0; index < createProjectParameterItems.Count; ++index)
             {
                 // A parameter item counts as already written when its first key is in the pause
@@ -279,7 +275,7 @@ namespace RebroLinkBimRv
                     // the element that slides into the freed slot. The same pattern repeats in the
                     // three loops below.
                     createProjectParameterItems.RemoveAt(index);
-                    ++num1;
+                    ++skippedCount;
                     --index;
                 }
             }
@@ -288,7 +284,7 @@ namespace RebroLinkBimRv
                 if (this.exportDictionary.ContainsMaterial(createMaterialColors[index]))
                 {
                     createMaterialColors.RemoveAt(index);
-                    ++num1;
+                    ++skippedCount;
                     --index;
                 }
             }
@@ -297,7 +293,7 @@ namespace RebroLinkBimRv
                 if (this.exportDictionary.ContainsLevel(createLevels[index]))
                 {
                     createLevels.RemoveAt(index);
-                    ++num1;
+                    ++skippedCount;
                     --index;
                 }
             }
@@ -306,13 +302,13 @@ namespace RebroLinkBimRv
                 if (this.exportDictionary.ContainsElement(createBrepGeometryTaskArgs[index].ElementID))
                 {
                     createBrepGeometryTaskArgs.RemoveAt(index);
-                    ++num1;
+                    ++skippedCount;
                     --index;
                 }
             }
             // The progress value is the number of items skipped, not a position inside one list.
             // Example: 3 parameters, 10 colours and 40 shapes already written give 53.
-            return TaskMgrProcess.SetProgressValue(num1);
+            return TaskMgrProcess.SetProgressValue(skippedCount);
         }
         private IList<Tuple<int, int>> GetExportElements()
         {
@@ -322,13 +318,13 @@ namespace RebroLinkBimRv
             HashSet<Tuple<int, int>> tupleSet = new HashSet<Tuple<int, int>>();
             foreach (DocumentDotNet.RevitContents revitContents in this.revitFile.Values)
             {
-                foreach (DocumentDotNet.RevitElement element in (IEnumerable)revitContents.Elements)
+                foreach (DocumentDotNet.RevitElement element in revitContents.Elements)
                     tupleSet.Add(Tuple.Create<int, int>(revitContents.ContentsID, element.ID));
             }
             List<Tuple<int, int>> exportElements = new List<Tuple<int, int>>();
             foreach (Tuple<int, int> tuple in tupleSet)
                 exportElements.Add(tuple);
-            return (IList<Tuple<int, int>>)exportElements;
+            return exportElements;
         }
         /// <summary>
         /// Returns null when the contents or element no longer exists, so callers must handle a
@@ -340,17 +336,16 @@ namespace RebroLinkBimRv
         {
             DocumentDotNet.RevitContents contents;
             if ((contents = this.revitFile.get_Contents(taskArg.ContentID)) == null)
-                return (BimRvExportFile.CreateBrepGeometryItem)null;
+                return null;
             DocumentDotNet.RevitElement element;
             if ((element = contents.Elements[taskArg.ElementID]) == null)
-                return (BimRvExportFile.CreateBrepGeometryItem)null;
+                return null;
             // Log line for one element, for example "BimRvFamilyDatabase::CreateBrepGeometryQueue
             // ID=#12:34 [ClassName]". The ":34" part appears only when RebroExternalID is nonzero.
-            string message = "BimRvFamilyDatabase::CreateBrepGeometryQueue ID=#" + (object)element.RebroEntityID;
+            string message = "BimRvFamilyDatabase::CreateBrepGeometryQueue ID=#" + element.RebroEntityID;
             if (element.RebroExternalID != 0U)
-                message = message + ":" + (object)element.RebroExternalID;
-            string str = message + " [" + element.ElementClassName + "]";
-            ExportLogger.WriteLine(str);
+                message = message + ":" + element.RebroExternalID;
+            ExportLogger.WriteLine(message + " [" + element.ElementClassName + "]");
             // Geometry logging is nested one section deeper than this header line until
             // LeaveSection.
             ExportLogger.EnterSection();
@@ -412,22 +407,22 @@ namespace RebroLinkBimRv
               BimRvExportFile.CreateProjectParameterItem x,
               BimRvExportFile.CreateProjectParameterItem y)
             {
-                int val1 = 0;
+                int xOrder = 0;
                 // An item's rank is the order value of its first key found in the table. An item
                 // with no key in the table ranks as 0. List.Sort is not stable, so items of equal
                 // rank may come out in any order.
                 foreach (string parameterKey in x.ParameterKeys)
                 {
-                    if (this.parameterOrders.TryGetValue(parameterKey, out val1))
+                    if (this.parameterOrders.TryGetValue(parameterKey, out xOrder))
                         break;
                 }
-                int val2 = 0;
+                int yOrder = 0;
                 foreach (string parameterKey in y.ParameterKeys)
                 {
-                    if (this.parameterOrders.TryGetValue(parameterKey, out val2))
+                    if (this.parameterOrders.TryGetValue(parameterKey, out yOrder))
                         break;
                 }
-                return val1 - val2;
+                return xOrder - yOrder;
             }
         }
         public class CreateBrepGeometryTaskArg
@@ -466,7 +461,7 @@ namespace RebroLinkBimRv
             public void Dispose()
             {
                 this.Dispose(true);
-                GC.SuppressFinalize((object)this);
+                GC.SuppressFinalize(this);
             }
         }
     }
