@@ -34,14 +34,12 @@ namespace RebroLinkBimRv
 			// Drops the first four characters of the enum name, so a name such as
 			// "OST_DuctFitting" with part type "Elbow" gives "DuctFitting-Elbow". An unnamed value
 			// formats as digits, and Substring throws if it is shorter than four characters.
-			return ((builtInCategory.ToString()).Substring(4) + "-") + partType;
+			return builtInCategory.ToString().Substring(4) + "-" + partType;
 		}
 
 		protected static string GetFamilyTemplateName(RevitMEPFamily revitFamily)
 		{
-			int categoryID = revitFamily.CategoryID;
-			string partType = revitFamily.PartType;
-			return GetFamilyTemplateName((RevitEnum.BuiltInCategory)categoryID, partType);
+			return GetFamilyTemplateName((RevitEnum.BuiltInCategory)revitFamily.CategoryID, revitFamily.PartType);
 		}
 
 		public unsafe OdResult CreateProjectParameter(string name, string description, RevitEnum.ParameterType parameterType, RevitEnum.BuiltInParameterGroup parameterGroup, System.Collections.Generic.List<RevitEnum.BuiltInCategory> categories, ulong* parameterId)

@@ -33,23 +33,21 @@ namespace RebroLinkBimRv
 			// Every return after this point must call LeaveSection to keep the log indentation
 			// balanced.
 			ExportLogger.EnterSection();
-			int categoryID = revitMEPFamily.CategoryID;
-			string partType = revitMEPFamily.PartType;
-			string familyTemplateName = GetFamilyTemplateName((RevitEnum.BuiltInCategory)categoryID, partType);
-			string text = BimRvSetting.ProjectTemplatesFolder + familyTemplateName + ".rfa";
-			string text2 = BimRvSetting.ProjectTemplatesFolder + familyName + ".rfa";
-			if (!File.Exists(text))
+			string familyTemplateName = GetFamilyTemplateName((RevitEnum.BuiltInCategory)revitMEPFamily.CategoryID, revitMEPFamily.PartType);
+			string templateFileName = BimRvSetting.ProjectTemplatesFolder + familyTemplateName + ".rfa";
+			string familyFileName = BimRvSetting.ProjectTemplatesFolder + familyName + ".rfa";
+			if (!File.Exists(templateFileName))
 			{
 				ExportLogger.LeaveSection();
 				return null;
 			}
 			// An existing file with this name is replaced, and the copy stays on disk even if
 			// creation fails below.
-			File.Copy(text, text2, overwrite: true);
-			fullFileName = text2;
+			File.Copy(templateFileName, familyFileName, overwrite: true);
+			fullFileName = familyFileName;
 			bimRvFamilyDatabase = new BimRvFamilyDatabase(svcs);
-			bimRvFamilyDatabase.LoadFile(text2);
-			if (!bimRvFamilyDatabase.Create(revitParts.Geometries, revitParts.Connectors, isPolygonMeshFamiyNest: true))
+			bimRvFamilyDatabase.LoadFile(familyFileName);
+			if (!bimRvFamilyDatabase.Create(revitParts.Geometries, revitParts.Connectors, isPolygonMeshFamilyNest: true))
 			{
 				// Releases the loaded database before returning null.
 				bimRvFamilyDatabase.Dispose();
@@ -60,10 +58,8 @@ namespace RebroLinkBimRv
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
-		private bool Create(RevitGeometries revitGeometries, RevitConnectors revitConnectors, [MarshalAs(UnmanagedType.U1)] bool isPolygonMeshFamiyNest)
+		private bool Create(RevitGeometries revitGeometries, RevitConnectors revitConnectors, [MarshalAs(UnmanagedType.U1)] bool isPolygonMeshFamilyNest)
 		{
-			int count = revitGeometries.Count;
-			int num = 0;
 			System.Collections.IEnumerator enumerator = revitGeometries.GetEnumerator();
 			try
 			{
@@ -71,7 +67,6 @@ namespace RebroLinkBimRv
 				{
 					RevitGeometry revitGeometry = (RevitGeometry)enumerator.Current;
 					CreateGeometryElement(revitGeometry);
-					num++;
 				}
 			}
 			finally

@@ -27,12 +27,12 @@ namespace RebroLinkBimRv
 		[return: MarshalAs(UnmanagedType.U1)]
 		public static bool Initialize(string logFileName)
 		{
-			string text = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+			string logFilePathBase = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
 			DateTime now = DateTime.Now;
 			// The name repeats logFileName around the timestamp, as in "A - <time>_A.log". The
 			// folder is not created here, so it must exist before the first write.
-			text = text + "\\Revitプロジェクト出力ログ\\" + logFileName + " - " + now.ToString("MM月dd日HH時mm分_");
-			logFilePath = text + logFileName + ".log";
+			logFilePathBase = logFilePathBase + "\\Revitプロジェクト出力ログ\\" + logFileName + " - " + now.ToString("MM月dd日HH時mm分_");
+			logFilePath = logFilePathBase + logFileName + ".log";
 			// This instance is used only as the Monitor lock.
 			lockObject = new Dummy();
 			initialized = true;
@@ -91,25 +91,25 @@ namespace RebroLinkBimRv
 				try
 				{
 					streamWriter = new StreamWriter(logFilePath, append: true, Encoding.UTF8);
-					string text2 = "";
-					int num = 0;
+					string line = "";
+					int tabCount = 0;
 					// Adds one tab per section level.
 					if (0 < sectionLevel)
 					{
 						do
 						{
-							text2 += "\t";
-							num++;
+							line += "\t";
+							tabCount++;
 						}
-						while (num < sectionLevel);
+						while (tabCount < sectionLevel);
 					}
-					text2 += text;
+					line += text;
 					if (isWrap)
 					{
 						// Always CRLF, whatever the platform.
-						text2 += "\r\n";
+						line += "\r\n";
 					}
-					streamWriter.Write(text2);
+					streamWriter.Write(line);
 				}
 				finally
 				{

@@ -286,15 +286,14 @@ namespace RebroLinkBimRv
             if (!this.isSerialDebugMode)
                 return true;
 
-            int num = this.taskArgIndexForSerialDebugMode;
             // Each call runs one argument in list order, and the index only moves forward.
-            if(taskArgsForSerialDebugMode.Count <= num)
+            if(taskArgsForSerialDebugMode.Count <= this.taskArgIndexForSerialDebugMode)
                 return false;
 
             // Runs on the caller's thread. Add has no token and the queue is bounded, so items
             // must be popped before maxQueueCount accumulate, or this call blocks.
             var generateItem = createQueueFuncForSerialDebugMode(
-                taskArgsForSerialDebugMode[num], exTagForSerialDebugMode);
+                taskArgsForSerialDebugMode[this.taskArgIndexForSerialDebugMode], exTagForSerialDebugMode);
             if (generateItem != null)
             {
                 // キューに追加.

@@ -321,8 +321,7 @@ namespace RebroLinkBimRv
 				if (xmlElement != null)
 				{
 					xmlCategoryElement.AppendChild(xmlElement);
-					UInt32 col = color;
-					xmlElement.SetAttribute("Color", col.ToString());
+					xmlElement.SetAttribute("Color", color.ToString());
 					UInt64 value = materialIdsOfColor[color];
 					xmlElement.InnerText = value.ToString();
 				}
