@@ -153,7 +153,7 @@ namespace RebroLinkBimRv
 				if (currentLanguageType == LanguageType.EN)
 				{
 					autoScaleDimensions = new SizeF(6f, 13f);
-					defaultFont = new Font("Microsoft San Serif", 8.25f, System.Drawing.FontStyle.Regular, GraphicsUnit.Point, 0);
+					defaultFont = new Font("Microsoft Sans Serif", 8.25f, System.Drawing.FontStyle.Regular, GraphicsUnit.Point, 0);
 				}
 				else if (currentLanguageType == LanguageType.JP)
 				{
