@@ -207,7 +207,7 @@ namespace RebroLinkBimRv
         {
             List<RebroLinkForRevit.Geometries.RevitGeometry> geometries = new List<RebroLinkForRevit.Geometries.RevitGeometry>(element.Geometries);
             DocumentDotNet.RevitParts revitParts;
-            if (typeof(RvtElementsDotNet.RevitPartsInstance).IsInstanceOfType((object)element) && (revitParts = contents.get_Parts(((RvtElementsDotNet.RevitPartsInstance)element).PartsID)) != null)
+            if (typeof(RvtElementsDotNet.RevitPartsInstance).IsInstanceOfType(element) && (revitParts = contents.get_Parts(((RvtElementsDotNet.RevitPartsInstance)element).PartsID)) != null)
                 geometries.AddRange(revitParts.Geometries);
             foreach (RebroLinkForRevit.Geometries.RevitGeometry revitGeometry in geometries)
             {

@@ -199,7 +199,7 @@ namespace RebroLinkBimRv
                 return TaskMgrResult.OK;
 
             TaskMgrSectionInfo sectionInfo = null;
-            string item = null;
+            string separator = null;
             // The array has one header line plus one line per section. An empty list sends only
             // the header "RegisterSectionInfos|0".
             string[] messages = new string[sectionInfos.Count + 1];
@@ -211,11 +211,11 @@ namespace RebroLinkBimRv
             for (int i = 0; i < sectionInfos.Count; i++)
             {
                 sectionInfo = sectionInfos[i];
-                item = "|";
+                separator = "|";
                 // Fields are joined by "|", so a Message or CountText that contains "|" would
                 // shift the fields that follow. The bools are written as "True" or "False", and
                 // Ratio as a decimal number, e.g. "Load|3/10|50|True|False".
-                messages[i + 1] = sectionInfo.Message + item + sectionInfo.CountText + item + sectionInfo.Ratio + item + sectionInfo.EnabledPause + item + sectionInfo.EnabledCancel;
+                messages[i + 1] = sectionInfo.Message + separator + sectionInfo.CountText + separator + sectionInfo.Ratio + separator + sectionInfo.EnabledPause + separator + sectionInfo.EnabledCancel;
             }
 
             return SendMessages(messages);
